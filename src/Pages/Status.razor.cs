@@ -1,0 +1,66 @@
+using Microsoft.AspNetCore.Components;
+
+namespace service.Pages
+{
+    [Microsoft.AspNetCore.Components.RouteAttribute("/")]
+public partial class Status : Microsoft.AspNetCore.Components.ComponentBase, System.IDisposable
+    {
+        [Inject] ConfigService ConfigSvc { get; set; } = null!;
+        [Inject] PumpStatus Pump { get; set; } = null!;
+        System.Threading.Timer? _ticker;
+        bool _unconfigured;
+        protected override void OnInitialized()
+        {
+            RefreshUnconfigured();
+            Pump.Changed += OnStatusChanged;
+            // Redraws every second even without pump events so the "ago" labels keep advancing.
+            _ticker = new System.Threading.Timer(_ =>
+       {
+           OnStatusChanged();
+       }
+       , null, System.TimeSpan.FromSeconds(1), System.TimeSpan.FromSeconds(1));
+        }
+
+        void RefreshUnconfigured()
+        {
+            var rc = ConfigSvc.LoadRouteConfig();
+            // Unconfigured means no database type or zero destinations; a null connection list
+            // counts as zero.
+            _unconfigured = rc.DatabaseType == null || (rc.gundiConnections?.Count ?? 0) == 0;
+        }
+
+        void OnStatusChanged()
+        {
+            // Timer callbacks and Changed events arrive off the renderer's sync context;
+            // InvokeAsync marshals back before StateHasChanged, which would otherwise throw.
+            InvokeAsync(() =>
+                       {
+                           RefreshUnconfigured();
+                           StateHasChanged();
+                       }
+            );
+        }
+
+        void OnTogglePause() => Pump.TogglePause();
+        void OnDismissError() => Pump.ClearError();
+
+        string FormatTimestamp(System.DateTime utc) =>
+            utc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+
+        string Ago(System.DateTime utc)
+        {
+            var delta = System.DateTime.UtcNow - utc;
+            // Truncates toward zero, so 59.9 seconds shows "59s ago".
+            if (delta.TotalSeconds < 60) return $"{(int)delta.TotalSeconds}s ago";
+            if (delta.TotalMinutes < 60) return $"{(int)delta.TotalMinutes}m ago";
+            if (delta.TotalHours < 24) return $"{(int)delta.TotalHours}h ago";
+            return $"{(int)delta.TotalDays}d ago";
+        }
+
+        public void Dispose()
+        {
+            Pump.Changed -= OnStatusChanged;
+            _ticker?.Dispose();
+        }
+    }
+}

@@ -32,11 +32,21 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
+    def _body(self):
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        body = b""
+        while True:
+            size = int(self.rfile.readline().split(b";")[0], 16)
+            chunk = self.rfile.read(size + 2)  # the chunk and its CRLF
+            if size == 0:
+                return body
+            body += chunk[:-2]
+
     def do_POST(self):
         if self.path.rstrip("/") != "/v2/observations":
             return self._answer(404, {"detail": "Not found."})
-        length = int(self.headers.get("Content-Length") or 0)
-        body = self.rfile.read(length)
+        body = self._body()
         key = self._key()
         if key is None:
             return

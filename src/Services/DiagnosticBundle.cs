@@ -19,7 +19,6 @@ public static class DiagnosticBundle
         {
             if (logs.LogFileExists)
             {
-                NLog.LogManager.Flush();
                 using var log = new FileStream(logs.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                 using var entry = zip.CreateEntry(Path.GetFileName(logs.LogFilePath)).Open();
                 log.CopyTo(entry);

@@ -13,7 +13,7 @@ public class SetupWizardTests : PageTest
     }
 
     [Fact]
-    public void Welcome_to_finish_writes_the_file_reloads_and_goes_to_the_status_page()
+    public async Task Welcome_to_finish_writes_the_file_reloads_and_goes_to_the_status_page()
     {
         var cut = RenderSetup();
         Click(cut, "Get started");
@@ -30,7 +30,7 @@ public class SetupWizardTests : PageTest
         Assert.Equal(ReaderType.PostgreSQL, written.DatabaseType!.Type);
         Assert.Equal("secret", written.Password);
         Assert.Equal("typed-key", Assert.Single(written.gundiConnections!).ApiKey);
-        Assert.True(Controller.WaitForReloadAsync(TimeSpan.Zero, default).Result);
+        Assert.True(await Controller.WaitForReloadAsync(TimeSpan.Zero, default));
     }
 
     [Fact]

@@ -10,7 +10,6 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = ar
 // Serves the framework's script from the build output too, not only from a published wwwroot.
 builder.WebHost.UseStaticWebAssets();
 var dataFolder = Path.GetFullPath(builder.Configuration["DataFolder"] ?? "data");
-Directory.CreateDirectory(dataFolder);
 LogManager.Setup().LoadConfigurationFromFile(Path.Combine(AppContext.BaseDirectory, "nlog.config"));
 LogManager.Configuration!.Variables["dataFolder"] = dataFolder;
 

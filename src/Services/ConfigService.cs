@@ -8,7 +8,7 @@ namespace service;
 /// </summary>
 public class ConfigService
 {
-    static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+    internal static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     public ConfigService(string dataFolder)
     {

@@ -31,7 +31,7 @@ public static class DiagnosticBundle
                 {
                     if (conn.ApiKey.Length > 0) conn.ApiKey = Redacted;
                 }
-                AddText(zip, "routeconfig.json", JsonSerializer.Serialize(cfg, new JsonSerializerOptions { WriteIndented = true }));
+                AddText(zip, "routeconfig.json", JsonSerializer.Serialize(cfg, ConfigService.JsonOptions));
             }
             if (File.Exists(config.StateFilePath)) zip.CreateEntryFromFile(config.StateFilePath, "state.json");
             AddText(zip, "metadata.txt",

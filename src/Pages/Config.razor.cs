@@ -619,10 +619,21 @@ namespace service.Pages
             // off the loaded config so the file's app-level password is
             // still respected when the password textbox is empty (per the
             // "leave blank to keep existing" rule).
-            var loaded = ConfigSvc.LoadRouteConfig();
             // The password resolves through the loaded file. A blank NewPassword therefore probes
             // with the saved password, and typed host, user and database values are used as-is.
-            RouteConfiguration probeConfig = _form.ToRouteConfig(loaded.Password);
+            // An unreadable file or an out-of-range field is shown as the fetch error. No request
+            // is issued, so no generation check is needed.
+            RouteConfiguration probeConfig;
+            try
+            {
+                var loaded = ConfigSvc.LoadRouteConfig();
+                probeConfig = _form.ToRouteConfig(loaded.Password);
+            }
+            catch (Exception ex)
+            {
+                _aliasFetchError = $"{ex.GetType().Name}: {ex.Message}";
+                return;
+            }
             _aliasFetchError = null;
             // The reader is created and disposed inside the worker thread. Its connection work and
             // GetGroupAliases stay off the circuit's render thread, and `using` disposes the
@@ -677,21 +688,19 @@ namespace service.Pages
                 return;
             }
 
-            var loaded = ConfigSvc.LoadRouteConfig();
             RouteConfiguration newConfig;
             try
             {
+                var loaded = ConfigSvc.LoadRouteConfig();
                 // The saved password is passed in so that a blank NewPassword keeps it. A typed
                 // value replaces it.
                 newConfig = _form.ToRouteConfig(loaded.Password);
             }
-            catch (InvalidOperationException ex)
+            catch (Exception ex)
             {
-                // Defense in depth: the form fields are already parsed to
-                // typed values at this point so the range checks inside
-                // ToRouteConfig should be unreachable. Surface the
-                // exception text rather than letting it bubble and tear
-                // down the render tree if the model gets out of sync.
+                // An out-of-range field or an unreadable config file lands
+                // here. Surface the exception text rather than letting it
+                // bubble and tear down the render tree.
                 _destinationErrors = new List<string> { ex.Message };
                 _savedMessage      = null;
                 return;

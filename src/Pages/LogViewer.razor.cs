@@ -247,9 +247,8 @@ namespace service.Pages
                 // Fires first after two seconds and then every two seconds on a thread-pool
                 // thread. The component's state must not be touched here directly, so the work is
                 // marshalled through InvokeAsync below.
-                _autoRefreshTimer = new Timer(_ =>
+                _autoRefreshTimer = new Timer(async _ =>
                 {
-    #pragma warning disable CS4014
                     // Interlocked on _autoRefreshInFlight is atomic across
                     // threads, so at most one tick is dispatched at once.
                     if (Interlocked.CompareExchange(ref _autoRefreshInFlight, 1, 0) != 0)
@@ -263,17 +262,22 @@ namespace service.Pages
                         // Refresh and StateHasChanged run on the renderer's synchronization
                         // context. StateHasChanged is needed because a timer tick is not a UI
                         // event, so Blazor would not re-render on its own.
-                        InvokeAsync(() =>
+                        // Awaited, so the flag stays set until the dispatched refresh has run.
+                        await InvokeAsync(() =>
                         {
                             Refresh();
                             StateHasChanged();
                         });
                     }
+                    catch
+                    {
+                        // A failed read keeps the last lines on screen; the next tick tries again.
+                        // Nothing may escape this async timer callback.
+                    }
                     finally
                     {
                         Interlocked.Exchange(ref _autoRefreshInFlight, 0);
                     }
-    #pragma warning restore CS4014
                 }, null, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(2));
             }
             else

@@ -265,6 +265,16 @@ public class Setup : ComponentBase
             // never submit.
             form.AddMarkupContent(45, "<button type=\"submit\">Next</button>");
             form.CloseElement();
+
+            // Finish sends the operator back here when the database values fail to convert.
+            if (_saveError != null)
+            {
+                form.OpenElement(46, "div");
+                form.AddAttribute(47, "class", "error-msg");
+                form.AddAttribute(48, "style", "margin-top: 0.75rem;");
+                form.AddContent(49, _saveError);
+                form.CloseElement();
+            }
         }));
         builder.CloseComponent();
     }
@@ -518,6 +528,7 @@ public class Setup : ComponentBase
         // (the user may have changed DB credentials on step 2).
         _availableAliases = null;
         _aliasFetchError = null;
+        _fetchingAliases = false;
         _fetchGeneration++;
     }
 
@@ -848,7 +859,8 @@ public class Setup : ComponentBase
         }
         finally
         {
-            _fetchingAliases = false;
+            // A stale fetch leaves the flag to the fetch started after the step change.
+            if (generation == _fetchGeneration) _fetchingAliases = false;
         }
     }
 

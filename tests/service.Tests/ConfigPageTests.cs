@@ -53,6 +53,26 @@ public class ConfigPageTests : PageTest
     }
 
     [Fact]
+    public void A_bad_field_or_an_unreadable_config_file_is_shown_by_the_picker_and_by_save()
+    {
+        var cut = RenderConfig();
+        FillDatabase(cut, "pw");
+        Field(cut, "Interval").Change("soon");
+        AddDestination(cut, "Main", "https://gundi.local", "key");
+        Click(cut, "Pick from database…");
+        Assert.Contains("Interval (ms) must be a whole number", cut.Find(".destination-card").TextContent);
+
+        Field(cut, "Interval").Change("5000");
+        File.WriteAllText(ConfigSvc.ConfigFilePath, "{ not json");
+        Click(cut, "Close");
+        cut.Find("form").Submit();
+        Assert.Contains("is an invalid start", cut.Find(".error-msg").TextContent);
+        Click(cut, "Pick from database…");
+        Assert.Contains("JsonException", cut.Find(".destination-card").TextContent);
+        Assert.Equal("{ not json", File.ReadAllText(ConfigSvc.ConfigFilePath));
+    }
+
+    [Fact]
     public void Test_connection_reaches_the_stand_in_database_and_reports_a_wrong_password()
     {
         var cut = RenderConfig();

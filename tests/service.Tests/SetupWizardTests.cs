@@ -34,6 +34,23 @@ public class SetupWizardTests : PageTest
     }
 
     [Fact]
+    public void Finish_with_saved_tuning_out_of_range_returns_to_the_database_step_with_the_reason()
+    {
+        var saved = StandIns.Config("public");
+        saved.BatchSize = 0;
+        ConfigSvc.SaveRouteConfig(saved);
+        var cut = RenderSetup();
+        Click(cut, "Get started");
+        cut.Find("form").Submit();
+        Click(cut, "Next");
+        Click(cut, "Finish");
+
+        cut.WaitForAssertion(() => Assert.Contains("Source database", cut.Markup));
+        Assert.Contains("Batch size must be at least 1.", cut.Find(".error-msg").TextContent);
+        Assert.Equal(0, ConfigSvc.LoadRouteConfig().BatchSize);
+    }
+
+    [Fact]
     public void The_database_step_needs_a_reader_type_and_the_required_fields()
     {
         var cut = RenderSetup();

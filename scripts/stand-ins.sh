@@ -18,7 +18,15 @@ if ! command -v pg_ctlcluster >/dev/null; then
 fi
 PG_VERSION="$(ls /usr/lib/postgresql | sort -V | tail -1)"
 pg_lsclusters -h | grep -q "^$PG_VERSION main " || pg_createcluster "$PG_VERSION" main >/dev/null
-pg_lsclusters -h | grep -q "^$PG_VERSION main .* online" || pg_ctlcluster "$PG_VERSION" main start
+if ! pg_lsclusters -h | grep -q "^$PG_VERSION main .* online"; then
+    # A socket lock left by a server that no longer runs (a machine restored mid-run) stops the
+    # start once its PID is taken by another process: drop it when that process is no server.
+    for lock in /var/run/postgresql/.s.PGSQL.*.lock; do
+        [ -f "$lock" ] || continue
+        [ "$(ps -o comm= -p "$(head -1 "$lock")" || true)" = postgres ] || rm -f "$lock" "${lock%.lock}"
+    done
+    pg_ctlcluster "$PG_VERSION" main start
+fi
 
 as_postgres() { runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 "$@"; }
 for _ in $(seq 30); do as_postgres -c 'SELECT 1' >/dev/null 2>&1 && break; sleep 1; done

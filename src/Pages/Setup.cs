@@ -76,7 +76,7 @@ public class Setup : ComponentBase
     private const string SetupStyles =
         "<style>\r\n" +
         "    /* Wizard-specific. Form primitives, destination-card, and alias\r\n" +
-        "       picker styles all live in MainLayout.razor's global block since\r\n" +
+        "       picker styles all live in MainLayout's global block since\r\n" +
         "       they're shared with the manual Configuration page. */\r\n" +
         "    .setup-card { max-width: 720px; margin: 0 auto; }\r\n" +
         "    .step-header { margin-bottom: 1.25rem; }\r\n" +

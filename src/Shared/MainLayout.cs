@@ -39,7 +39,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
                   5. Destination editor (.destination-card and the
                      aliases / picker subtree). Used by the shared
                      DestinationCard component, rendered from both
-                     Config.razor and Setup.razor.
+                     Config and Setup.
 
                 Page-specific rules (Config's .field-row, Setup's .setup-card,
                 .step-*, .welcome*, .nav-actions, .summary) stay in the

@@ -14,7 +14,7 @@ namespace service.Pages
     /// pump writes to, each with its API key and group aliases.
     ///
     /// Layout polish: the form primitive classes, destination-card chrome,
-    /// and alias picker styles live in MainLayout.razor's global
+    /// and alias picker styles live in MainLayout's global
     /// &lt;style&gt; block so the wizard step can render the same UI. This
     /// page only keeps config-specific rules: the side-by-side field row
     /// (Batch size + Interval, Conn + Command timeouts).
@@ -377,7 +377,7 @@ namespace service.Pages
             }
             builder.CloseElement();
             builder.AddMarkupContent(178, "\r\n\r\n");
-            builder.AddMarkupContent(179, "<style>\r\n    /* Config-page-specific. Form primitives, destination-card, and\r\n       alias picker styles all live in MainLayout.razor's global block\r\n       since they're shared with the wizard. */\r\n    .field-row { display: flex; gap: 1rem; }\r\n    .field-row .field { flex: 1; }\r\n</style>");
+            builder.AddMarkupContent(179, "<style>\r\n    /* Config-page-specific. Form primitives, destination-card, and\r\n       alias picker styles all live in MainLayout's global block\r\n       since they're shared with the wizard. */\r\n    .field-row { display: flex; gap: 1rem; }\r\n    .field-row .field { flex: 1; }\r\n</style>");
         }
 
         protected override void OnInitialized()

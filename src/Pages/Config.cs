@@ -13,7 +13,7 @@ namespace service.Pages
     /// pump tuning form, followed by one card per Gundi destination the
     /// pump writes to, each with its API key and group aliases.
     ///
-    /// Layout polish: the form primitive classes, destination-card chrome,
+    /// The form primitive classes, destination-card chrome,
     /// and alias picker styles live in MainLayout's global
     /// &lt;style&gt; block so the wizard step can render the same UI. This
     /// page only keeps config-specific rules: the side-by-side field row
@@ -26,7 +26,7 @@ namespace service.Pages
         [Inject] private ConfigService ConfigSvc { get; set; } = null!;
 
         // DB & pump form model. Held separately from the destinations list
-        // because the existing Config page UI dedicates a single form card
+        // because the page dedicates a single form card
         // to those fields while destinations get N stacked cards.
         private DbFormModel _form = new();
 
@@ -397,7 +397,7 @@ namespace service.Pages
             // at toggle-pick time; loading a list at page open with
             // whatever's in the file would feed cross-host GUIDs into the
             // picker if the admin changes the host before saving. Lazy-
-            // loads on the first Edit Aliases click with the form's
+            // loads on the first picker open with the form's
             // in-memory values. The one-time roundtrip is the right trade
             // for credential safety.
         }

@@ -541,7 +541,7 @@ public class Setup : ComponentBase
         OnNext();
     }
 
-    // Wired to the existing "Next" button on step 3. Validation runs first so
+    // Runs on step 3's "Next" button. Validation runs first so
     // the operator gets feedback in-place if any card has missing required
     // fields; we don't advance until everything is clean.
     private void OnDestinationsStepNext()

@@ -2,23 +2,19 @@ using Microsoft.AspNetCore.Components;
 
 namespace service.Pages
 {
-    [Microsoft.AspNetCore.Components.RouteAttribute("/")]
-public partial class Status : Microsoft.AspNetCore.Components.ComponentBase, System.IDisposable
+    [Route("/")]
+    public partial class Status : ComponentBase, IDisposable
     {
         [Inject] ConfigService ConfigSvc { get; set; } = null!;
         [Inject] PumpStatus Pump { get; set; } = null!;
-        System.Threading.Timer? _ticker;
+        Timer? _ticker;
         bool _unconfigured;
         protected override void OnInitialized()
         {
             RefreshUnconfigured();
             Pump.Changed += OnStatusChanged;
             // Redraws every second even without pump events so the "ago" labels keep advancing.
-            _ticker = new System.Threading.Timer(_ =>
-       {
-           OnStatusChanged();
-       }
-       , null, System.TimeSpan.FromSeconds(1), System.TimeSpan.FromSeconds(1));
+            _ticker = new Timer(_ => OnStatusChanged(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
         }
 
         void RefreshUnconfigured()
@@ -34,22 +30,21 @@ public partial class Status : Microsoft.AspNetCore.Components.ComponentBase, Sys
             // Timer callbacks and Changed events arrive off the renderer's sync context;
             // InvokeAsync marshals back before StateHasChanged, which would otherwise throw.
             InvokeAsync(() =>
-                       {
-                           RefreshUnconfigured();
-                           StateHasChanged();
-                       }
-            );
+            {
+                RefreshUnconfigured();
+                StateHasChanged();
+            });
         }
 
         void OnTogglePause() => Pump.TogglePause();
         void OnDismissError() => Pump.ClearError();
 
-        string FormatTimestamp(System.DateTime utc) =>
+        string FormatTimestamp(DateTime utc) =>
             utc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
 
-        string Ago(System.DateTime utc)
+        string Ago(DateTime utc)
         {
-            var delta = System.DateTime.UtcNow - utc;
+            var delta = DateTime.UtcNow - utc;
             // Truncates toward zero, so 59.9 seconds shows "59s ago".
             if (delta.TotalSeconds < 60) return $"{(int)delta.TotalSeconds}s ago";
             if (delta.TotalMinutes < 60) return $"{(int)delta.TotalMinutes}m ago";

@@ -112,11 +112,11 @@ namespace service.Pages
                     // EnsureAliasesFetched reject through their ReaderTypeValue < 0 checks. Keep
                     // the two in step if the sentinel changes.
                     options.AddMarkupContent(22, "<option value=\"-1\">— select —</option>");
-                    foreach (SupportedReader g in RadioDataPumpService.supportedReaders)
+                    foreach (SupportedReader reader in RadioDataPumpService.supportedReaders)
                     {
                         options.OpenElement(23, "option");
-                        options.AddAttribute(24, "value", (int)g.Type);
-                        options.AddContent(25, g.Name);
+                        options.AddAttribute(24, "value", (int)reader.Type);
+                        options.AddContent(25, reader.Name);
                         options.CloseElement();
                     }
                 }));

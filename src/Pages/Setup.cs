@@ -347,10 +347,10 @@ public class Setup : ComponentBase
                 builder.AddComponentParameter(8, "SendEverythingDetail",
                     "Leave on for typical setups. Turn off to forward only specific radio groups using the alias list below.");
                 builder.AddComponentParameter(9, "OnRemove", EventCallback.Factory.Create(this, () => OnRemoveDestination(idx)));
-                builder.AddComponentParameter(10, "OnTestApiKey", EventCallback.Factory.Create(this, new Func<Task>(() => OnTestApiKey(idx))));
+                builder.AddComponentParameter(10, "OnTestApiKey", EventCallback.Factory.Create(this, () => OnTestApiKey(idx)));
                 builder.AddComponentParameter(11, "OnAddAlias", EventCallback.Factory.Create(this, () => OnAddAlias(idx)));
                 builder.AddComponentParameter(12, "OnRemoveAlias", EventCallback.Factory.Create<int>(this, aliasIdx => OnRemoveAlias(idx, aliasIdx)));
-                builder.AddComponentParameter(13, "OnOpenPicker", EventCallback.Factory.Create(this, new Func<Task>(() => OnOpenPicker(dest))));
+                builder.AddComponentParameter(13, "OnOpenPicker", EventCallback.Factory.Create(this, () => OnOpenPicker(dest)));
                 builder.AddComponentParameter(14, "OnClosePicker", EventCallback.Factory.Create(this, OnClosePicker));
                 builder.AddComponentParameter(15, "OnTogglePickedAlias", EventCallback.Factory.Create<GroupAlias>(this, avail => OnTogglePickedAlias(idx, avail)));
                 // Cards are keyed by their model reference, so removing a card in the middle drops

@@ -341,13 +341,13 @@ namespace service.Pages
                     builder.AddComponentParameter(160, "OnRemove", EventCallback.Factory.Create(this, () => OnRemoveDestination(idx)));
                     builder.AddComponentParameter(161, "OnTestApiKey", EventCallback.Factory.Create(this, () => OnTestApiKey(idx)));
                     builder.AddComponentParameter(162, "OnAddAlias", EventCallback.Factory.Create(this, () => OnAddAlias(idx)));
-                    builder.AddComponentParameter(163, "OnRemoveAlias", EventCallback.Factory.Create<int>(this, (int j) => OnRemoveAlias(idx, j)));
+                    builder.AddComponentParameter(163, "OnRemoveAlias", EventCallback.Factory.Create<int>(this, aliasIdx => OnRemoveAlias(idx, aliasIdx)));
                     // The picker callback captures the model itself, not the index. This matches
                     // how _pickerOpenForDest is tracked, so reordering or removal cannot point the
                     // picker at a different card.
                     builder.AddComponentParameter(164, "OnOpenPicker", EventCallback.Factory.Create(this, () => OnOpenPicker(dest)));
                     builder.AddComponentParameter(165, "OnClosePicker", EventCallback.Factory.Create(this, OnClosePicker));
-                    builder.AddComponentParameter(166, "OnTogglePickedAlias", EventCallback.Factory.Create<GroupAlias>(this, (GroupAlias avail) => OnTogglePickedAlias(idx, avail)));
+                    builder.AddComponentParameter(166, "OnTogglePickedAlias", EventCallback.Factory.Create<GroupAlias>(this, avail => OnTogglePickedAlias(idx, avail)));
                     // The card is keyed by model reference, not by position. After a removal the
                     // remaining cards keep their component instances and any local UI state,
                     // instead of shifting onto their neighbours' data.

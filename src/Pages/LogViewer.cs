@@ -224,9 +224,9 @@ namespace service.Pages
                 // ReadTail is given as no minimum level.
                 LogLevel? minParsed = _minLevel switch
                 {
-                    "Info" => LogService.LogLevel.Info,
-                    "Warn" => LogService.LogLevel.Warn,
-                    "Error" => LogService.LogLevel.Error,
+                    "Info" => LogLevel.Info,
+                    "Warn" => LogLevel.Warn,
+                    "Error" => LogLevel.Error,
                     _ => null
                 };
                 // Replaces the list rather than appending, so each refresh shows only the newest
